@@ -178,8 +178,8 @@ internal sealed class MandoTray : Form {
   // Running elevated is refused outside smoke mode.
   if(!smoke && new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) { MessageBox.Show("Abre Mando Server desde Inicio con tu cuenta normal, sin ejecutar como administrador.", "Mando"); return 1; }
   bool createdNew;
-  // The mutex name includes the user SID, so each Windows account gets one tray instance.
-  using(Mutex singleInstance=new Mutex(true, @"Local\Mando.Server.Tray." + WindowsIdentity.GetCurrent().User.Value, out createdNew)) {
+  // The mutex name includes the account's user name, so each account gets one tray instance.
+  using(Mutex singleInstance=new Mutex(true, @"Local\Mando.Server.Tray." + Environment.UserName, out createdNew)) {
    if(!createdNew) { if(!smoke && !background) MessageBox.Show("Mando ya está abierto. Busca su icono en la bandeja del sistema.", "Mando"); return 0; }
    // The smoke outcome is written beside the executable: "passed" or the last status text.
    try { using(MandoTray window=new MandoTray(smoke, background)) { Application.Run(window); if(smoke) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tray-smoke-status.txt"), window.smokeResult==0 ? "passed" : window.status.Text); try{Directory.Delete(window.smokeDirectory,true);}catch(IOException){} return window.smokeResult; } } }
