@@ -53,8 +53,8 @@ internal static class MandoServer {
   var pairing = new StringBuilder("mando1:" + host + ":1979:");
   for(int i=0;i<32;i++) pairing.Append(bytes[i].ToString("x2"));
   pairing.Append(':').Append((BitConverter.ToUInt32(bytes, 32) % 100000000).ToString("D8"));
-  Print(pairing.ToString());
-  using(var generator = new QRCodeGenerator()) using(QRCodeData data = generator.CreateQrCode(pairing.ToString(), QRCodeGenerator.ECCLevel.M)){
+  string line = pairing.ToString(); Print(line);
+  using(var generator = new QRCodeGenerator()) using(QRCodeData data = generator.CreateQrCode(line, QRCodeGenerator.ECCLevel.M)){
    int n = data.ModuleMatrix.Count; var bits = new StringBuilder(n*n);
    foreach(BitArray row in data.ModuleMatrix) for(int c=0;c<n;c++) bits.Append(row[c] ? '1' : '0');
    Print("MANDO_QR " + n + " " + bits);
