@@ -160,10 +160,11 @@ internal sealed class MandoTray : Form {
   // fresh code when the window is reopened.
   if(ready && DateTime.UtcNow>=codeUntil) { copy.Enabled=false; ClearQr(); }
   // Every 5 ticks the interfaces are rescanned; if the active address vanished the server is
-  // stopped, which leaves ready false so the next block can restart on a new address.
-  if(ticks%5==0 && !exiting) { var actual=Addresses(); if(ready && !actual.Any(a=>a.IP==activeHost)) { StopServer(); code.Clear(); ClearQr(); copy.Enabled=false; refresh.Enabled=false; SetStatus("La red ha cambiado. Esperando una dirección local para reconectar…"); }
+  // stopped, which clears child so the next block can restart on a new address. A server whose
+  // address remains is left alone, also while it is still starting or after it exited with an error.
+  if(ticks%5==0 && !exiting) { var actual=Addresses(); if(child!=null && !actual.Any(a=>a.IP==activeHost)) { StopServer(); code.Clear(); ClearQr(); copy.Enabled=false; refresh.Enabled=false; SetStatus("La red ha cambiado. Esperando una dirección local para reconectar…"); }
    // The previous selection is kept when its IP still exists, otherwise the first address is used.
-   if(!ready && actual.Count>0) { string previous = networks.SelectedItem is Address ? ((Address)networks.SelectedItem).IP : null; networks.Items.Clear(); foreach(Address a in actual) networks.Items.Add(a); int index=actual.FindIndex(a=>a.IP==previous); networks.SelectedIndex = index>=0 ? index : 0; StartServer(); }
+   if(child==null && actual.Count>0) { string previous = networks.SelectedItem is Address ? ((Address)networks.SelectedItem).IP : null; networks.Items.Clear(); foreach(Address a in actual) networks.Items.Add(a); int index=actual.FindIndex(a=>a.IP==previous); networks.SelectedIndex = index>=0 ? index : 0; StartServer(); }
   }
  }
  [STAThread]

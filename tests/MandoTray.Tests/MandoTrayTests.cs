@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -31,6 +33,23 @@ public class MandoTrayTests {
   Assert.DoesNotMatch(pairing, "mando2:192.168.1.105:1979:" + hex + ":12345678");
   Assert.DoesNotMatch(pairing, "mando1:192.168.1.105:1979:" + hex.ToUpperInvariant() + ":12345678");
   Assert.DoesNotMatch(pairing, "mando1:192.168.1.105:1979:" + hex + ":1234567");
+ }
+ [Fact] public void NetworkRescanLeavesAServerThatFailedToStart(){
+  var addresses = (System.Collections.IList)Tray.GetMethod("Addresses", BindingFlags.NonPublic|BindingFlags.Static).Invoke(null, null);
+  Assert.True(addresses.Count > 0, "needs a private Wi-Fi or Ethernet address, as .ci/run makes in a network namespace");
+  var busy = new TcpListener(IPAddress.Parse((string)addresses[0].GetType().GetField("IP", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(addresses[0])), 1979);
+  busy.Start();
+  try {
+   using(var window = (Form)Activator.CreateInstance(Tray, BindingFlags.NonPublic|BindingFlags.Instance, null, new object[]{false, false}, null)){
+    Func<string, object> field = name => Tray.GetField(name, BindingFlags.NonPublic|BindingFlags.Instance).GetValue(window);
+    var networks = (ComboBox)field("networks"); foreach(object a in addresses) networks.Items.Add(a); networks.SelectedIndex = 0;
+    Tray.GetMethod("StartServer", BindingFlags.NonPublic|BindingFlags.Instance).Invoke(window, null);
+    var child = (Process)field("child"); Assert.True(child.WaitForExit(30000)); child.WaitForExit();
+    for(int i=0;i<5;i++) Tray.GetMethod("Tick", BindingFlags.NonPublic|BindingFlags.Instance).Invoke(window, new object[]{null, EventArgs.Empty});
+    Assert.Same(child, field("child"));
+    Assert.Equal("El puerto 1979 está ocupado. Cierra Remote Mouse y pulsa Reiniciar.", ((Label)field("status")).Text);
+   }
+  } finally { busy.Stop(); }
  }
  [Fact] public void SetQrDrawsOnlyAWellFormedMatrix(){
   using(var window = (Form)Activator.CreateInstance(Tray, BindingFlags.NonPublic|BindingFlags.Instance, null, new object[]{false, false}, null)){
